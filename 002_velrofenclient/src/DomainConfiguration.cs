@@ -1,0 +1,9 @@
+/*
+ * Declares an empty class with no members or serialized data.
+ */
+namespace velrofen.client
+{
+    public class DomainConfiguration
+    {
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Declares an empty class that carries no data when serialized.
+ */
+using Newtonsoft.Json;
+
+namespace velrofen.client
+{
+    public class Host
+    {
+    }
+
+}
