@@ -58,4 +58,14 @@ namespace velrofen.client
         InvalidHostName = 10,
         FailedToConnect = 11,
     }
+
+    public enum SshTrustActionType
+    {
+        None = 0,
+    }
+
+    public enum CertificateType
+    {
+        None = 0,
+    }
 }

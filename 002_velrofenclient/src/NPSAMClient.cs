@@ -314,8 +314,9 @@ namespace velrofen.client
         }
 
         /// <summary>
-        /// Builds the hub connection at the base URL plus "/middleWareHub" and registers a handler
-        /// that restarts it after it closes. It throws if no sign-in has stored a token.
+        /// Builds the hub connection at the base URL plus "/middleWareHub", registers a handler
+        /// that restarts it after it closes, and starts it. It throws if no sign-in has stored a
+        /// token, and the returned task fails if the connection cannot be made.
         /// </summary>
         public Task ConnectToNPSAMHubAsync()
         {
@@ -338,7 +339,7 @@ namespace velrofen.client
                 await Task.Delay(new Random().Next(0, 5) * 1000);
                 await _connection.StartAsync();
             };
-            return Task.CompletedTask;
+            return _connection.StartAsync();
         }
 
         /// <summary>

@@ -214,9 +214,9 @@ public class NPSClientWrapper : INPSClientWrapper
 
         var requestUrl = $"api/v1/Credential/{credentialId}";
         var request = new RestRequest(requestUrl, Method.Get);
-        var credential = await GetAsync<JObject>(url, requestUrl, request, jwt);
+        var credential = await GetAsync<Credential>(url, requestUrl, request, jwt);
        
-        return credential!["password"]!.ToString();
+        return credential!.Password;
     }
 
     public async Task<string?> GetUserFromSessionAsync(List<string> url, string jwt, Guid sessionId)
@@ -294,7 +294,7 @@ public class NPSClientWrapper : INPSClientWrapper
     {
         var activitySession = await GetActivitySessionAsync(url, jwt, sessionId);
 
-        while (activitySession!.Status < ActivitySessionStatus.Approved)
+        while (activitySession!.Status < SessionStatus.Active)
         {
             activitySession = await GetActivitySessionAsync(url, jwt, activitySession.Id);
         }

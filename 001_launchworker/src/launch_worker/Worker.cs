@@ -197,7 +197,7 @@ namespace launch_worker
                                     session!.Id);
 
             // A password is only requested once the session reports ACTIVE.
-            if (session.Status == velrofen.client.SessionStatus.ACTIVE)
+            if (session.Status == velrofen.client.SessionStatus.Active)
             {
                 var password = await _npsClientWrapper
                                         .GetSessionPasswordAsync(
@@ -315,9 +315,16 @@ namespace launch_worker
                     // For who knows what reason, Replay wants to start a new browser.
                     _logger.LogDebug("Just opening the browser for {Url}", url);
                 }
+                else
+                {
+                    // No url: print the usage and stop the host without starting a browser.
+                    await LogUsageAsync(stoppingToken);
+                    _applicationLifetime.StopApplication();
+                    return;
+                }
 
-                // Every branch reaches this launch, including the one with only a url. The worker
-                // waits here until the browser run finishes.
+                // Every branch with a url reaches this launch, including the one with only a url.
+                // The worker waits here until the browser run finishes.
                 _logger.LogInformation("Logging in with {Username} to {Url}", username, url);
                 await new ChromeLauncher(username!, password!, url!, _config, _logger).RunAsync(stoppingToken);
             }
