@@ -59,6 +59,13 @@ public class Run : IDisposable
 
     public string Output { get { lock (_output) return _output.ToString(); } }
 
+    public bool WaitForExit(int seconds = 30)
+    {
+        if (!Process.WaitForExit(seconds * 1000)) return false;
+        Process.WaitForExit(); // and for the rest of its output
+        return true;
+    }
+
     public virtual void Dispose()
     {
         if (!Process.HasExited) Process.Kill(true);
@@ -119,7 +126,7 @@ public class WorkerRun : Run
     {
         var chrome = Children(Process.Id).SelectMany(Children).First();
         kill(chrome, 15);
-        Assert.True(Process.WaitForExit(30_000), "launch_worker did not exit after the browser closed\n" + Output);
+        Assert.True(WaitForExit(), "launch_worker did not exit after the browser closed\n" + Output);
     }
 }
 

@@ -41,7 +41,7 @@ public class LaunchWorkerTests
     {
         using var run = new WorkerRun(_stub, NoSettings());
 
-        Assert.True(run.Process.WaitForExit(30_000), run.Output);
+        Assert.True(run.WaitForExit(), run.Output);
         Assert.Contains("USAGE: launch_website url usernameOrToken passwordOrSessionId", run.Output);
         Assert.DoesNotContain("Logging in with", run.Output);
     }
@@ -114,7 +114,7 @@ public class LaunchWorkerTests
         using var site = new LoginSite();
         using var run = new WorkerRun(_stub, NoSettings(), site.Url + "login", Guid.NewGuid().ToString(), AliceSessionId);
 
-        Assert.True(run.Process.WaitForExit(30_000), run.Output);
+        Assert.True(run.WaitForExit(), run.Output);
         Assert.Contains("ERR] Unable to connect", run.Output);
         Assert.DoesNotContain("Logging in with", run.Output);
         Assert.Empty(site.Requests);
