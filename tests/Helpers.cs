@@ -121,12 +121,16 @@ public class WorkerRun : Run
                 catch (IOException) { return false; }
             });
 
+    private static IEnumerable<int> Family(int pid) => Children(pid).SelectMany(Family).Prepend(pid);
+
     /// <summary>Closes the browser as a user would: ends the Chrome that the program's chromedriver started.</summary>
     public void CloseBrowser()
     {
         var chrome = Children(Process.Id).SelectMany(Children).First();
+        var browser = Family(chrome).ToList();
         kill(chrome, 15);
         Assert.True(WaitForExit(), "launch_worker did not exit after the browser closed\n" + Output);
+        Assert.True(Paths.WaitUntil(() => browser.All(pid => !Directory.Exists($"/proc/{pid}"))), "Chrome is still running");
     }
 }
 
