@@ -123,6 +123,15 @@ public class WorkerRun : Run
 
     private static IEnumerable<int> Family(int pid) => Children(pid).SelectMany(Family).Prepend(pid);
 
+    /// <summary>Stops the program as Ctrl+C would, and waits for it and its browser to end.</summary>
+    public void Interrupt()
+    {
+        var browser = Family(Process.Id).Skip(1).ToList();
+        kill(Process.Id, 2);
+        Assert.True(WaitForExit(), "launch_worker did not exit on Ctrl+C\n" + Output);
+        Assert.True(Paths.WaitUntil(() => browser.All(pid => !Directory.Exists($"/proc/{pid}"))), "Chrome is still running");
+    }
+
     /// <summary>Closes the browser as a user would: ends the Chrome that the program's chromedriver started.</summary>
     public void CloseBrowser()
     {

@@ -56,6 +56,11 @@ public class LaunchWorkerTests
         Assert.Contains(site.Requests, r => r.StartsWith("GET / "));
         run.CloseBrowser();
         Assert.Contains("User closed browser", run.Output);
+
+        using var interrupted = new WorkerRun(_stub, NoSettings(), site.Url);
+        Assert.True(Paths.WaitUntil(() => interrupted.Output.Contains("No forms found")), interrupted.Output);
+        interrupted.Interrupt();
+        Assert.Contains("Session stopped for url", interrupted.Output);
     }
 
     [Fact]
@@ -78,6 +83,12 @@ public class LaunchWorkerTests
         var posted = site.Posted();
         Assert.Equal(("CORP", "alice", "s3cret"), (posted["domain"], posted["user"], posted["password"]));
         run.CloseBrowser();
+
+        using var noDomainSite = new LoginSite();
+        using var noDomain = new WorkerRun(_stub, NoSettings(), noDomainSite.Url + "login", "alice", "s3cret", "useDomain");
+        posted = noDomainSite.Posted();
+        Assert.Equal(("", "alice", "s3cret"), (posted["domain"], posted["user"], posted["password"]));
+        noDomain.CloseBrowser();
     }
 
     [Fact]

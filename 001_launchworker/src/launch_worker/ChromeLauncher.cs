@@ -28,6 +28,10 @@ public class ChromeLauncher
                 _user = userParts[1];
                 _domain = userParts[0];
             }
+            else
+            {
+                _user = username;
+            }
         }
         else
         {

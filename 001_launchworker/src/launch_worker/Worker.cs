@@ -353,6 +353,9 @@ namespace launch_worker
         /// <param name="stoppingToken">Cancellation token.</param>
         public override async Task StopAsync(CancellationToken stoppingToken)
         {
+            // Cancels the browser run and waits for it to end before the session is ended.
+            await base.StopAsync(stoppingToken);
+
             // Only ends a session when the credential-session path stored an id; otherwise nothing
             // is sent to the server.
             if (_credSessionId != Guid.Empty)
