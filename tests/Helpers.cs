@@ -124,22 +124,17 @@ public class WorkerRun : Run
     private static IEnumerable<int> Family(int pid) => Children(pid).SelectMany(Family).Prepend(pid);
 
     /// <summary>Stops the program as Ctrl+C would, and waits for it and its browser to end.</summary>
-    public void Interrupt()
-    {
-        var browser = Family(Process.Id).Skip(1).ToList();
-        kill(Process.Id, 2);
-        Assert.True(WaitForExit(), "launch_worker did not exit on Ctrl+C\n" + Output);
-        Assert.True(Paths.WaitUntil(() => browser.All(pid => !Directory.Exists($"/proc/{pid}"))), "Chrome is still running");
-    }
+    public void Interrupt() => Signal(Process.Id, 2, "on Ctrl+C");
 
     /// <summary>Closes the browser as a user would: ends the Chrome that the program's chromedriver started.</summary>
-    public void CloseBrowser()
+    public void CloseBrowser() => Signal(Children(Process.Id).SelectMany(Children).First(), 15, "after the browser closed");
+
+    private void Signal(int pid, int signal, string when)
     {
-        var chrome = Children(Process.Id).SelectMany(Children).First();
-        var browser = Family(chrome).ToList();
-        kill(chrome, 15);
-        Assert.True(WaitForExit(), "launch_worker did not exit after the browser closed\n" + Output);
-        Assert.True(Paths.WaitUntil(() => browser.All(pid => !Directory.Exists($"/proc/{pid}"))), "Chrome is still running");
+        var processes = Family(pid).ToList();
+        kill(pid, signal);
+        Assert.True(WaitForExit(), $"launch_worker did not exit {when}\n" + Output);
+        Assert.True(Paths.WaitUntil(() => processes.All(p => !Directory.Exists($"/proc/{p}"))), "Chrome is still running");
     }
 }
 
