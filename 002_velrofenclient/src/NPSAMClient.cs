@@ -100,12 +100,12 @@ namespace velrofen.client
             // constructor leaves the path null, so requests go without one.
             if (!String.IsNullOrEmpty(_certificatePath))
             {                
-                X509Certificate2 clientCertifcate = new X509Certificate2(_certificatePath, _certificatePassword);
+                X509Certificate2 clientCertificate = new X509Certificate2(_certificatePath, _certificatePassword);
                 // Manual makes the handler present the certificates added to ClientCertificates
                 // instead of choosing one itself.
                 handler.ClientCertificateOptions = ClientCertificateOption.Manual;
-                Console.WriteLine("Using SerialNumber: " + clientCertifcate.SerialNumber + " Subject: " + clientCertifcate.Subject);
-                handler.ClientCertificates.Add(clientCertifcate);
+                Console.WriteLine("Using SerialNumber: " + clientCertificate.SerialNumber + " Subject: " + clientCertificate.Subject);
+                handler.ClientCertificates.Add(clientCertificate);
             }
 
             handler.CookieContainer = new CookieContainer();
@@ -122,10 +122,9 @@ namespace velrofen.client
         public NPSAMClient(string username, string url = "https://localhost:6500")
         {
             _username = username;
-            bool skipCertificateCheck = false;
             // CreateClient runs after _username is set; in this overload the certificate fields
             // stay null, so no client certificate is attached.
-            _client = CreateClient(skipCertificateCheck);
+            _client = CreateClient(skipCertificateCheck: false);
             _baseUrl = url;
 
         }
@@ -142,9 +141,8 @@ namespace velrofen.client
             _username = username;
             _certificatePath = certificatePath;
             _certificatePassword = certificatePassword;
-            bool skipCertificateCheck = false;
             // The certificate fields are assigned above this call because CreateClient reads them.
-            _client = CreateClient(skipCertificateCheck);
+            _client = CreateClient(skipCertificateCheck: false);
             _baseUrl = url;
         }
 
