@@ -129,7 +129,7 @@ public class ChromeLauncher
                 }
 
             }
-            catch (WebDriverException error)
+            catch (WebDriverException)
             {
                 _logger.LogInformation("User closed browser");
             }

@@ -203,9 +203,7 @@ public class NPSClientWrapper : INPSClientWrapper
     {
         _logger.LogDebug("GetPasswordAsync: {Url} {SessionId}", url, sessionId);
 
-        var sessionPassword = await GetSessionPasswordAsync(url, jwt, sessionId);
-
-        return sessionPassword;
+        return await GetSessionPasswordAsync(url, jwt, sessionId);
     }
     
     public async Task<string> GetCredentialPasswordAsync(List<string> url, string jwt, Guid credentialId)
@@ -328,9 +326,7 @@ public class NPSClientWrapper : INPSClientWrapper
 
             var newActivitySession = JsonConvert.DeserializeObject<velrofen.client.ActivitySession>(response!.Content!);
 
-            var retActivitySession = await WaitForActivitySessionAsync(url, jwt, newActivitySession.Id);
-
-            return retActivitySession;
+            return await WaitForActivitySessionAsync(url, jwt, newActivitySession.Id);
         
         }
         catch (HttpRequestException hre)
